@@ -45,7 +45,7 @@ public partial class App : Application
     {
         // Defers the quiet update check by 750 ms after the main window has been activated.
         await Task.Delay(750);
-        await Services.Updates.CheckForUpdatesAsync(isManual: false);
+        await Services.Updates.CheckForUpdatesAsync(userInitiated: false);
     }
 
     /// <summary>Dispatches an action to the UI thread via the main window's dispatcher, if available.</summary>
@@ -60,7 +60,7 @@ public partial class App : Application
             action();
     }
 
-    private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
+    private static void OnUnhandledException(object sender, Microsoft.UI.Xaml.UnhandledExceptionEventArgs e)
     {
         // Marking the exception handled keeps the app running. The log call is not awaited.
         e.Handled = true;

@@ -316,7 +316,7 @@ public sealed class AuthService
     {
         try
         {
-            await _api.GetAsync("/auth-verify-code/index.php", new Dictionary<string, string?> { ["action"] = "cancel" }, includeTenant: false);
+            await _api.GetAsync("/auth-verify-code/index.php", new Dictionary<string, string?> { ["action"] = "cancel" });
         }
         catch
         {
@@ -363,7 +363,7 @@ public sealed class AuthService
         {
             try
             {
-                await _api.GetAsync("/auth-signin/index.php", new Dictionary<string, string?> { ["action"] = "logout" }, includeTenant: false);
+                await _api.GetAsync("/auth-signin/index.php", new Dictionary<string, string?> { ["action"] = "logout" });
             }
             catch
             {
@@ -379,7 +379,7 @@ public sealed class AuthService
         RaiseChanged();
     }
 
-    public async Task PingIfNeededAsync(bool force)
+    public async Task PingIfNeededAsync(bool force = false)
     {
         if (_currentSession is null || _currentSession.TwoFactorPending || _currentSession.IsOffline)
         {
@@ -396,7 +396,7 @@ public sealed class AuthService
 
         try
         {
-            var response = await _api.GetAsync("/includes/library/session.php", new Dictionary<string, string?> { ["action"] = "ping" }, includeTenant: false);
+            var response = await _api.GetAsync("/includes/library/session.php", new Dictionary<string, string?> { ["action"] = "ping" });
             var root = response.RootElement;
             // The status defaults to 200 when the reply has no "_httpStatus".
             var status = root.TryGetProperty("_httpStatus", out var statusEl) && statusEl.TryGetInt32(out var parsedStatus)

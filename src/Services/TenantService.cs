@@ -11,11 +11,11 @@ public sealed class TenantService(CaltevikApiClient api, AppConfigurationService
     {
         var root = (await api.GetAsync(
             "/tenants/api.php",
-            new()
+            new Dictionary<string, string>
             {
                 ["action"]  = "public_list",
             },
-            authenticated: true)).RootElement;
+            useProvisioner: true)).RootElement;
 
         // A missing or false "ok" yields an empty list. A non-boolean "ok" makes GetBoolean throw.
         if (!root.TryGetProperty("ok", out var ok) || !ok.GetBoolean())
