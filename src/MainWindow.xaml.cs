@@ -27,6 +27,8 @@ public sealed partial class MainWindow : Window
 
     private async Task NavigateForAuthStateAsync()
     {
+        // The shell registers its own frame, so the root frame is taken back before every change.
+        App.Services.Navigation.RegisterFrame(RootFrame);
         var state = App.Services.Auth.CurrentState;
         if (state == AuthState.SignedIn)
         {

@@ -1,4 +1,5 @@
 using Microsoft.UI.Xaml.Controls;
+using RalbeTec.ViewModels;
 
 namespace RalbeTec.Views;
 
@@ -9,4 +10,6 @@ public sealed partial class MarksBankPage : Page
         InitializeComponent();
         DataContext = App.Services.MarksBankVm;
     }
+
+    public MarksBankViewModel ViewModel => App.Services.MarksBankVm;
 }
