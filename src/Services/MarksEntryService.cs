@@ -594,7 +594,7 @@ public sealed class MarksEntryService {
     /// separator. For example, 21.6 gives "21.6", 20.004 gives "20" and 7.125 gives "7.13".
     /// </summary>
     private static string FormatNumber(double value) {
-        var rounded = Math.Round(value, 2);
+        var rounded = Math.Round(value, 2, MidpointRounding.AwayFromZero);
         // Abs is needed because % keeps the sign, so -3.0 % 1 is -0.0 and -2.5 % 1 is -0.5.
         if (Math.Abs(rounded % 1) < 0.0000001)
             return ((int) Math.Round(rounded)).ToString(System.Globalization.CultureInfo.InvariantCulture);
