@@ -30,7 +30,7 @@ public class ShellAndSettingsTests
 
         Assert.Equal(string.Empty, await BadgeFor(0));
         Assert.Equal("7", await BadgeFor(7));
-        Assert.Equal("99+", await BadgeFor(150));
+        Assert.Equal("99+", await BadgeFor(100));
     });
 
     [Fact]
