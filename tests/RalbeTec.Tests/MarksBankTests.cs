@@ -8,8 +8,7 @@ public class MarksBankTests
 {
     private static async Task<MarksBankViewModel> OpenAsync(TestApp app)
     {
-        await app.SignInAsync();
-        await UiThread.Current.ExecuteAsync(app.Services.OfflinePinSetupVm.SkipCommand);
+        await app.SignInSkippingPinAsync();
         var bank = app.Services.MarksBankVm;
         await bank.RefreshAsync();
         await UiThread.Until(() => bank.ExamSetups.Count > 0 && bank.Streams.Count > 0 && !bank.IsBusy);

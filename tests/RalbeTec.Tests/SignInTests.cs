@@ -170,8 +170,7 @@ public class SignInTests
     public Task PingKeepsALiveSessionAndSignsOutWhenTheServerAnswers401() => UiThread.Run(async () =>
     {
         await using var app = await TestApp.StartAsync();
-        await app.SignInAsync();
-        await UiThread.Current.ExecuteAsync(app.Services.OfflinePinSetupVm.SkipCommand);
+        await app.SignInSkippingPinAsync();
 
         await app.Services.Auth.PingIfNeededAsync();
         Assert.Equal(AuthState.SignedIn, app.Services.Auth.CurrentState);
@@ -189,8 +188,7 @@ public class SignInTests
     public Task SignOutEndsTheSessionOnBothSides() => UiThread.Run(async () =>
     {
         await using var app = await TestApp.StartAsync();
-        await app.SignInAsync(remember: true);
-        await UiThread.Current.ExecuteAsync(app.Services.OfflinePinSetupVm.SkipCommand);
+        await app.SignInSkippingPinAsync(remember: true);
         var token = app.Services.Api.Cookies.GetCookies(new Uri(app.SchoolBaseUrl))["CALTEVIKSESSID"]!.Value;
 
         await UiThread.Current.ExecuteAsync(app.Services.SettingsVm.LogoutCommand);
@@ -209,8 +207,7 @@ public class SignInTests
     public Task CookiesAreSavedPerServerAndRestoreTheSession() => UiThread.Run(async () =>
     {
         await using var app = await TestApp.StartAsync();
-        await app.SignInAsync(remember: true);
-        await UiThread.Current.ExecuteAsync(app.Services.OfflinePinSetupVm.SkipCommand);
+        await app.SignInSkippingPinAsync(remember: true);
         var otherDomain = new Uri(await app.StartOtherServerAsync()).Authority;
         app.Services.LoginVm.SelectedTenant = new TenantInfo("Other School", otherDomain);
         await UiThread.Current.ExecuteAsync(app.Services.LoginVm.LoginCommand);

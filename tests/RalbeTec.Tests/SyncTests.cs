@@ -9,8 +9,7 @@ public class SyncTests
     public Task SyncAllSendsEachScopeWithItsLatestOutOf() => UiThread.Run(async () =>
     {
         await using var app = await TestApp.StartAsync();
-        await app.SignInAsync();
-        await UiThread.Current.ExecuteAsync(app.Services.OfflinePinSetupVm.SkipCommand);
+        await app.SignInSkippingPinAsync();
         var userKey = app.Services.Auth.CurrentUserKey;
         var paper1 = new MarksScope("exam", "EX1", null, "C1", "ALL", "SB1", "P1", null, null);
         var paper2 = paper1 with { PaperId = "P2" };

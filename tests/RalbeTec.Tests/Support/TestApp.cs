@@ -89,12 +89,18 @@ internal sealed class TestApp : IAsyncDisposable
         await UiThread.Current.ExecuteAsync(login.LoginCommand);
     }
 
+    /// <summary>Sign-in as the seeded teacher with PIN setup skipped.</summary>
+    public async Task SignInSkippingPinAsync(bool remember = false)
+    {
+        await SignInAsync(remember: remember);
+        await UiThread.Current.ExecuteAsync(Services.OfflinePinSetupVm.SkipCommand);
+        Assert.Equal(AuthState.SignedIn, Services.Auth.CurrentState);
+    }
+
     /// <summary>Signed in with PIN setup skipped, and the marks entry page's lists loaded.</summary>
     public async Task SignInForMarksAsync()
     {
-        await SignInAsync();
-        await UiThread.Current.ExecuteAsync(Services.OfflinePinSetupVm.SkipCommand);
-        Assert.Equal(AuthState.SignedIn, Services.Auth.CurrentState);
+        await SignInSkippingPinAsync();
         await Services.MarksEntryVm.InitializeAsync();
         Assert.Equal("Scope loaded.", Services.MarksEntryVm.Message);
     }
