@@ -76,7 +76,12 @@ public sealed class CaltevikApiClient
             return;
         }
 
-        _cookies.PerDomainCapacity = 50;
+        // The container is shared with the handler, so the base URL's cookies are expired there too.
+        foreach (Cookie cookie in _cookies.GetCookies(_baseUri))
+        {
+            cookie.Expired = true;
+        }
+
         await _cookieStore.ClearAsync(GetCookieKey());
     }
 

@@ -201,6 +201,12 @@ public class SignInTests
         stale.DefaultRequestHeaders.Add("Cookie", "CALTEVIKSESSID=" + token);
         var ping = await stale.GetAsync(app.SchoolBaseUrl + "/includes/library/session.php?action=ping");
         Assert.Equal(HttpStatusCode.Unauthorized, ping.StatusCode);
+
+        // Signed out with the server out of reach, the session cookie still leaves the client.
+        await UiThread.Current.ExecuteAsync(app.Services.LoginVm.LoginCommand);
+        await app.StopServerAsync();
+        await UiThread.Current.ExecuteAsync(app.Services.SettingsVm.LogoutCommand);
+        Assert.Empty(app.Services.Api.Cookies.GetCookies(new Uri(app.SchoolBaseUrl)));
     });
 
     [Fact]

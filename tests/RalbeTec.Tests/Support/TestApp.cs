@@ -66,6 +66,9 @@ internal sealed class TestApp : IAsyncDisposable
         return url;
     }
 
+    /// <summary>Stops the school's server, as when the network is gone.</summary>
+    public Task StopServerAsync() => _servers[0].StopAsync();
+
     /// <summary>The app started again over the same data folder, as after a restart.</summary>
     public AppServices Restart()
     {
