@@ -28,9 +28,9 @@ public static class CaltevikUrls
             return string.Empty;
         }
 
-        // A full absolute URL is kept as given, but only for http or https. Any other scheme gives
-        // an empty string.
-        if (Uri.TryCreate(trimmed, UriKind.Absolute, out var explicitUri))
+        // A full absolute URL (with "://") is kept as given, but only for http or https. Any other
+        // scheme gives an empty string. A host and port such as "localhost:5180" is no URL.
+        if (trimmed.Contains("://") && Uri.TryCreate(trimmed, UriKind.Absolute, out var explicitUri))
         {
             return explicitUri.Scheme is "http" or "https"
                 ? TrimSlashes(explicitUri.ToString())

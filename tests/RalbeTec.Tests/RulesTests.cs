@@ -11,6 +11,7 @@ public class RulesTests
     {
         Assert.Equal("http://127.0.0.1:5180/caltevik", CaltevikUrls.GetBaseUrlForTenant(" 127.0.0.1:5180 "));
         Assert.Equal("http://localhost/caltevik", CaltevikUrls.GetBaseUrlForTenant("localhost"));
+        Assert.Equal("http://localhost:5180/caltevik", CaltevikUrls.GetBaseUrlForTenant("localhost:5180"));
         Assert.Equal("http://203.0.113.5:8080/caltevik", CaltevikUrls.GetBaseUrlForTenant("203.0.113.5:8080"));
         Assert.Equal("https://school.example", CaltevikUrls.GetBaseUrlForTenant("School.Example"));
         Assert.Equal("https://school.example/base", CaltevikUrls.GetBaseUrlForTenant("https://school.example/base//"));
