@@ -356,7 +356,9 @@ public sealed class MarksBankViewModel : ObservableObject
                 }
                 RebuildVisibleStudents();
                 // Selecting the first visible student also starts LoadDetailAsync for that
-                // student. An empty list selects null, which clears the detail.
+                // student. An empty list selects null, which clears the detail. The selection is
+                // cleared first, since a row equal to the old one would not count as a change.
+                SelectedStudent = null;
                 SelectedStudent = VisibleStudents.FirstOrDefault();
             }
             else

@@ -52,6 +52,11 @@ public class MarksBankTests
              new MarksBankDetailRow("MTH Paper 2", "", "", "", "", true),
              new MarksBankDetailRow("ENG Paper 1", "", "", "", "", true)],
             bank.DetailRows);
+
+        // The same percentage out of another total leaves the row as it was, but not the detail.
+        await app.WebSaveExamMarksAsync(20, ("STU1", "15"));
+        await UiThread.Current.ExecuteAsync(bank.LoadViewCommand);
+        await UiThread.Until(() => bank.DetailRows.Count == 3 && bank.DetailRows[0].EnteredMark == "15");
     });
 
     [Fact]
