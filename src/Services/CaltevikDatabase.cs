@@ -162,13 +162,17 @@ public sealed class CaltevikDatabase
 
         // Order matters: rows are copied before the old table is dropped, and the rename comes
         // last so the final name matches the one InitializeAsync creates. Every copied row gets
-        // user_key '', so all older entries share that one key.
+        // user_key '', so all older entries share that one key. The steps run in one transaction,
+        // so a failure or a stop partway leaves the old table as it was.
+        await using var tx = conn.BeginTransaction();
         foreach (var sql in stmts)
         {
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             await cmd.ExecuteNonQueryAsync();
         }
+
+        await tx.CommitAsync();
     }
 
     private static async Task MigrateAttendanceQueueAsync(SqliteConnection conn)
@@ -178,8 +182,8 @@ public sealed class CaltevikDatabase
             return;
         }
 
-        // Same reshaping as mark_queue: copy into a _v2 table with user_key set to '', drop the
-        // old table, then rename.
+        // Same reshaping as mark_queue, in one transaction too: copy into a _v2 table with
+        // user_key set to '', drop the old table, then rename.
         string[] stmts =
         [
             """
@@ -204,12 +208,15 @@ public sealed class CaltevikDatabase
             "ALTER TABLE attendance_queue_v2 RENAME TO attendance_queue;",
         ];
 
+        await using var tx = conn.BeginTransaction();
         foreach (var sql in stmts)
         {
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             await cmd.ExecuteNonQueryAsync();
         }
+
+        await tx.CommitAsync();
     }
 
     private static async Task<bool> ColumnExistsAsync(SqliteConnection conn, string table, string column)
