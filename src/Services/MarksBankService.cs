@@ -453,7 +453,8 @@ public sealed class MarksBankService
         // Null, not 0, marks an absent value, so callers can tell "no mark" from a mark of zero.
         if (value.ValueKind == JsonValueKind.Null) return null;
         if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var d)) return d;
-        // String numbers are accepted. An unparsable string gives null.
-        return double.TryParse(value.GetString(), out var parsed) ? parsed : null;
+        // String numbers are accepted, with '.' as the decimal separator whatever the culture. An
+        // unparsable string gives null.
+        return double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
     }
 }

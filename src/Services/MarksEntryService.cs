@@ -609,14 +609,14 @@ public sealed class MarksEntryService {
         element.TryGetProperty(name, out var value) ? (value.GetString() ?? string.Empty).Trim() : string.Empty;
 
     /// <summary>
-    /// Accepts JSON numbers or numeric strings. A missing value, JSON null or text that does not
-    /// parse gives null.
+    /// Accepts JSON numbers or numeric strings, read with '.' as the decimal separator whatever
+    /// the culture. A missing value, JSON null or text that does not parse gives null.
     /// </summary>
     private static double? GetNullableDouble(JsonElement element, string name) {
         if (!element.TryGetProperty(name, out var value)) return null;
         if (value.ValueKind == JsonValueKind.Null) return null;
         if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var d)) return d;
-        return double.TryParse(value.GetString(), out var parsed) ? parsed : null;
+        return double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
     }
 
     private static DateTime? ParseNullableDateTime(string value) {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using RalbeTec.Models;
 using RalbeTec.Services;
 using RalbeTec.Tests.Support;
@@ -15,9 +16,11 @@ public class CannedReplyTests
         await using var app = await TestApp.StartAsync();
         await using var canned = await CannedServer.StartAsync();
         CaltevikUrls.SetBaseUrlOverride(canned.Url);
+        // Number strings use '.' whatever the culture.
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
         canned.Json = """
             {"ok":true,"marks":[
-              {"student_id":"A","paper_id":"P1","raw_mark":72,"out_of":"30"},
+              {"student_id":"A","paper_id":"P1","raw_mark":72,"out_of":"37.5"},
               {"student_id":"B","paper_id":"P1","raw_mark":64.5,"out_of":100},
               {"student_id":"C","paper_id":"P1","entered_mark":7.125,"raw_mark":10,"out_of":30},
               {"student_id":"D","paper_id":"P1","grade_code":"F9"},
@@ -26,8 +29,8 @@ public class CannedReplyTests
 
         var snapshot = await app.Services.MarksEntryService.LoadMarksAsync(Paper1);
 
-        Assert.Equal(30, snapshot.DetectedOutOf);
-        Assert.Equal(new Dictionary<string, string?> { ["A"] = "21.6", ["B"] = "64.5", ["C"] = "7.13", ["D"] = "" },
+        Assert.Equal(37.5, snapshot.DetectedOutOf);
+        Assert.Equal(new Dictionary<string, string?> { ["A"] = "27", ["B"] = "64.5", ["C"] = "7.13", ["D"] = "" },
             snapshot.Marks.ToDictionary(m => m.Key, m => m.Value.Mark));
     });
 
