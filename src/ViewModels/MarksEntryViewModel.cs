@@ -794,8 +794,10 @@ public sealed class MarksEntryViewModel : ObservableObject
             await _services.MarksEntryService.SetWorkflowStatusAsync(scope, "DRAFT");
             await SaveCurrentRowsAsync(scope);
             WorkflowStatus = "DRAFT";
-            Message = "Draft saved.";
+            // The reload sets its own message, so the confirmation follows it unless the reload
+            // failed and left its error.
             await LoadScopeAsync();
+            if (_currentScope is not null) Message = "Draft saved.";
         }
         catch (Exception ex) { Message = ex.Message; }
         finally { IsBusy = false; }
@@ -817,8 +819,8 @@ public sealed class MarksEntryViewModel : ObservableObject
             await SaveCurrentRowsAsync(scope);
             await _services.MarksEntryService.SetWorkflowStatusAsync(scope, "SUBMITTED");
             WorkflowStatus = "SUBMITTED";
-            Message = "Marks submitted.";
             await LoadScopeAsync();
+            if (_currentScope is not null) Message = "Marks submitted.";
         }
         catch (Exception ex) { Message = ex.Message; }
         finally { IsBusy = false; }
@@ -839,8 +841,8 @@ public sealed class MarksEntryViewModel : ObservableObject
             await SaveCurrentRowsAsync(scope);
             await _services.MarksEntryService.SetWorkflowStatusAsync(scope, "LOCKED");
             WorkflowStatus = "LOCKED";
-            Message = "Marks locked.";
             await LoadScopeAsync();
+            if (_currentScope is not null) Message = "Marks locked.";
         }
         catch (Exception ex) { Message = ex.Message; }
         finally { IsBusy = false; }
@@ -870,8 +872,8 @@ public sealed class MarksEntryViewModel : ObservableObject
             await _services.MarksEntryService.SetWorkflowStatusAsync(scope, "DRAFT");
             await _services.MarksEntryService.SaveMarksAsync(scope, ParseOutOf(), queued.Select(q => (q.StudentId, q.RawMark)));
             await _services.MarkQueue.ClearScopeAsync(scope, _services.Auth.CurrentUserKey);
-            Message = "Queued changes synced.";
             await LoadScopeAsync();
+            if (_currentScope is not null) Message = "Queued changes synced.";
         }
         catch (Exception ex) { Message = ex.Message; }
         finally { IsBusy = false; }
@@ -891,8 +893,8 @@ public sealed class MarksEntryViewModel : ObservableObject
             _importRows.Clear();
             ImportFileName = string.Empty;
             ImportPreviewText = string.Empty;
-            Message = "Import completed.";
             await LoadScopeAsync();
+            if (_currentScope is not null) Message = "Import completed.";
         }
         catch (Exception ex) { Message = ex.Message; }
         finally { IsBusy = false; }
@@ -985,8 +987,8 @@ public sealed class MarksEntryViewModel : ObservableObject
             await _services.MarksEntryService.SetWorkflowStatusAsync(scope, "DRAFT");
             await _services.MarksEntryService.ClearMarksAsync(scope);
             await _services.MarkQueue.ClearScopeAsync(scope, _services.Auth.CurrentUserKey);
-            Message = "Marks cleared.";
             await LoadScopeAsync();
+            if (_currentScope is not null) Message = "Marks cleared.";
         }
         catch (Exception ex) { Message = ex.Message; }
         finally { IsBusy = false; }
