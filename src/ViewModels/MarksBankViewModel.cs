@@ -219,9 +219,14 @@ public sealed class MarksBankViewModel : ObservableObject
             Terms.Clear();
             foreach (var t in terms) Terms.Add(t);
             // An existing term is kept on refresh, so RefreshAsync reloads the term list but not
-            // the options for an unchanged term.
+            // the options for an unchanged term. A first term is set through the field, so its
+            // options load is awaited here and IsBusy stays set until it ends.
             if (string.IsNullOrWhiteSpace(TermRunId))
-                TermRunId = Terms.FirstOrDefault()?.Value ?? string.Empty;
+            {
+                _termRunId = Terms.FirstOrDefault()?.Value ?? string.Empty;
+                OnPropertyChanged(nameof(TermRunId));
+                await LoadOptionsAsync();
+            }
         }
         catch (Exception ex) { Message = ex.Message; }
         finally { IsBusy = false; }
@@ -426,7 +431,7 @@ public sealed class MarksBankViewModel : ObservableObject
             DetailRows.Clear();
             foreach (var row in rows) DetailRows.Add(row);
         }
-        catch (Exception ex) { DetailRows.Clear(); Message = ex.Message; }
+        catch (Exception ex) { if (requestId == _detailRequestId) { DetailRows.Clear(); Message = ex.Message; } }
     }
 
     private void RebuildVisibleStudents()
