@@ -178,7 +178,7 @@ public sealed class CaltevikApiClient
     {
         // Provisioner calls go to the configured provisioner base, and all others go to the
         // current base URL.
-        var builder = new UriBuilder(CaltevikUrls.BuildProvisionerUrl(useProvisioner ? _configuration.ProvisionerBaseUrl : CaltevikUrls.RequireBaseUrl(), path));
+        var builder = new UriBuilder(CaltevikUrls.CombineUrl(useProvisioner ? _configuration.ProvisionerBaseUrl : CaltevikUrls.RequireBaseUrl(), path));
         if (query != null && query.Count > 0)
         {
             // Entries with null or whitespace values are dropped, and keys and values are

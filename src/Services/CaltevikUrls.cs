@@ -68,7 +68,7 @@ public static class CaltevikUrls
     public static string BuildUrl(string path)
         => RequireBaseUrl() + (path.StartsWith('/') ? path : "/" + path);
 
-    public static string BuildProvisionerUrl(string baseUrl, string path)
+    public static string CombineUrl(string baseUrl, string path)
         => TrimSlashes(baseUrl) + (path.StartsWith('/') ? path : "/" + path);
 
     private static string? Normalize(string? value)

@@ -316,7 +316,7 @@ public sealed class DesktopUpdateService
     private Uri BuildLatestReleaseEndpoint()
     {
         var builder = new UriBuilder(
-            CaltevikUrls.BuildProvisionerUrl(
+            CaltevikUrls.CombineUrl(
                 _configuration.ProvisionerBaseUrl,
                 _configuration.DesktopUpdateLatestEndpointPath));
 

@@ -391,7 +391,7 @@ public sealed class MarksEntryService {
         // activity_code is added only in AOI mode and only when it is non-blank.
         if (scope.Mode == "aoi" && !string.IsNullOrWhiteSpace(scope.ActivityCode))
             query["activity_code"] = scope.ActivityCode!;
-        var baseUrl = CaltevikUrls.BuildProvisionerUrl(CaltevikUrls.RequireBaseUrl(), "/marks-entry/api.php");
+        var baseUrl = CaltevikUrls.CombineUrl(CaltevikUrls.RequireBaseUrl(), "/marks-entry/api.php");
         // Every key and value is percent-escaped, so names containing spaces or '&' do not break
         // the query string.
         return baseUrl + "?" + string.Join("&", query.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value)));

@@ -42,6 +42,6 @@ public sealed class TenantService(CaltevikApiClient api, AppConfigurationService
 
     public string BuildOpenUrl(string path)
     {
-        return CaltevikUrls.BuildProvisionerUrl(CaltevikUrls.RequireBaseUrl(), path);
+        return CaltevikUrls.CombineUrl(CaltevikUrls.RequireBaseUrl(), path);
     }
 }
