@@ -192,7 +192,7 @@ public sealed class DesktopUpdateService
     private async Task PromptForUpdateAsync(DesktopUpdateRelease release, bool userInitiated)
     {
         var title = release.Mandatory ? "Update required" : "Update available";
-        var primaryText = release.Mandatory ? "Update now" : "Later";
+        var closeText = release.Mandatory ? "Update now" : "Later";
 
         var message = release.Mandatory
             ? $"This update is required to continue using {_configuration.AppDisplayName}.{Environment.NewLine}{Environment.NewLine}Current version: {_version.CurrentVersion}{Environment.NewLine}Required version: {release.Version}{Environment.NewLine}{Environment.NewLine}Release notes:{Environment.NewLine}{FormatReleaseNotes(release.ReleaseNotes)}"
@@ -200,7 +200,7 @@ public sealed class DesktopUpdateService
 
         // A mandatory prompt gets no close button, so "Update now" is its only button. For an
         // optional update, "Later" becomes the close button.
-        var result = await ShowPromptDialogAsync(title, message, "Update now", release.Mandatory ? null : primaryText);
+        var result = await ShowPromptDialogAsync(title, message, "Update now", release.Mandatory ? null : closeText);
 
         // Any result other than Primary counts as declining. For a mandatory update that ends the
         // application.
