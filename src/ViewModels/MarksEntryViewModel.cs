@@ -424,8 +424,7 @@ public sealed class MarksEntryViewModel : ObservableObject
             // because IsBusy is true.
             AoiEntryMode = institution.AoiEntryMode;
 
-            var classes = await _services.MarksEntryService.LoadClassesWithStreamsAsync();
-            _classesWithStreams = classes;
+            _classesWithStreams = await _services.MarksEntryService.LoadClassesWithStreamsAsync();
 
             var terms = await _services.MarksEntryService.LoadAcademicTermsAsync();
             AcademicTerms.Clear();
@@ -437,13 +436,11 @@ public sealed class MarksEntryViewModel : ObservableObject
             foreach (var setup in examSetups)
                 ExamSetups.Add(setup);
 
-            var examSubjects = await _services.MarksEntryService.LoadAssignedSubjectsAsync(false);
-            _examSubjects = examSubjects;
+            _examSubjects = await _services.MarksEntryService.LoadAssignedSubjectsAsync(false);
             // Primary schools get no AOI subjects, which leaves the AOI lists empty.
-            var aoiSubjects = IsAoiAvailable
+            _aoiSubjects = IsAoiAvailable
                 ? await _services.MarksEntryService.LoadAssignedSubjectsAsync(true)
                 : [];
-            _aoiSubjects = aoiSubjects;
             ExamSubjects.Clear();
             foreach (var subject in _examSubjects)
                 ExamSubjects.Add(new OptionItem(subject.SubjectId, FormatSubjectLabel(subject)));
@@ -529,11 +526,11 @@ public sealed class MarksEntryViewModel : ObservableObject
     private void RefreshExamStreams()
     {
         ExamStreams.Clear();
-        var cwsClass = _classesWithStreams.FirstOrDefault(c => c.Id == SelectedExamClassId);
+        var classWithStreams = _classesWithStreams.FirstOrDefault(c => c.Id == SelectedExamClassId);
         // "ALL" is always the first option, so the fallback below picks it when the selected
         // stream is not in the new class.
         ExamStreams.Add(new OptionItem("ALL", "All streams"));
-        foreach (var stream in cwsClass?.Streams ?? Array.Empty<StreamInfo>())
+        foreach (var stream in classWithStreams?.Streams ?? Array.Empty<StreamInfo>())
             ExamStreams.Add(new OptionItem(stream.Name, BuildStreamLabel(stream)));
 
         if (string.IsNullOrWhiteSpace(SelectedExamStreamName) || !ExamStreams.Any(s => s.Value == SelectedExamStreamName))
@@ -543,9 +540,9 @@ public sealed class MarksEntryViewModel : ObservableObject
     private void RefreshAoiStreams()
     {
         AoiStreams.Clear();
-        var cwsClass = _classesWithStreams.FirstOrDefault(c => c.Id == SelectedAoiClassId);
+        var classWithStreams = _classesWithStreams.FirstOrDefault(c => c.Id == SelectedAoiClassId);
         AoiStreams.Add(new OptionItem("ALL", "All streams"));
-        foreach (var stream in cwsClass?.Streams ?? Array.Empty<StreamInfo>())
+        foreach (var stream in classWithStreams?.Streams ?? Array.Empty<StreamInfo>())
             AoiStreams.Add(new OptionItem(stream.Name, BuildStreamLabel(stream)));
 
         if (string.IsNullOrWhiteSpace(SelectedAoiStreamName) || !AoiStreams.Any(s => s.Value == SelectedAoiStreamName))
@@ -769,7 +766,7 @@ public sealed class MarksEntryViewModel : ObservableObject
     private void OnStudentChanged(MarksEntryStudentViewModel row)
     {
         if (_currentScope is null) return;
-        var baseline = _baselineMarks.TryGetValue(row.StudentId, out var base0) ? base0 : string.Empty;
+        var baseline = _baselineMarks.TryGetValue(row.StudentId, out var baselineMark) ? baselineMark : string.Empty;
         var outOf = ParseOutOf();
         if (string.Equals(row.Mark, baseline, StringComparison.OrdinalIgnoreCase))
         {
