@@ -364,20 +364,20 @@ public sealed class MarksBankService
                 paperName = GetString(row, "subject_name");
             }
 
-            var enteredRaw = string.Empty;
-            var outOfRaw = string.Empty;
+            var enteredText = string.Empty;
+            var outOfText = string.Empty;
 
             var markValue = GetNullableDouble(row, "entered_mark");
             var rawValue = GetNullableDouble(row, "raw_mark");
             var outOfValue = GetNullableDouble(row, "out_of");
             if (markValue.HasValue)
             {
-                enteredRaw = FormatNum(markValue.Value);
+                enteredText = FormatNum(markValue.Value);
             }
             // An out_of of zero or below is left blank rather than shown.
             if (outOfValue.HasValue && outOfValue.Value > 0)
             {
-                outOfRaw = FormatNum(outOfValue.Value);
+                outOfText = FormatNum(outOfValue.Value);
             }
 
             var gradeCode = GetString(row, "grade_code");
@@ -392,8 +392,8 @@ public sealed class MarksBankService
 
             rows.Add(new MarksBankDetailRow(
                 paperName,
-                enteredRaw,
-                outOfRaw,
+                enteredText,
+                outOfText,
                 rawPct,
                 gradeCode,
                 isMissing));
