@@ -67,13 +67,13 @@ public sealed class SyncViewModel : ObservableObject
                 // (OutOf 25) in one scope save both marks out of 25.
                 foreach (var group in changes.GroupBy(ch => ch.Scope.ScopeKey))
                 {
-                    var first = group.First().Scope;
+                    var scope = group.First().Scope;
                     var latest = group.OrderByDescending(ch => ch.UpdatedAt).First();
-                    await _services.MarksEntryService.SetWorkflowStatusAsync(first, "DRAFT");
-                    await _services.MarksEntryService.SaveMarksAsync(first, latest.OutOf, group.Select(change => (change.StudentId, change.RawMark)));
+                    await _services.MarksEntryService.SetWorkflowStatusAsync(scope, "DRAFT");
+                    await _services.MarksEntryService.SaveMarksAsync(scope, latest.OutOf, group.Select(change => (change.StudentId, change.RawMark)));
                     // A failure stops the loop. Scopes already cleared stay uploaded; that scope
                     // and later ones stay queued.
-                    await _services.MarkQueue.ClearScopeAsync(first, userKey);
+                    await _services.MarkQueue.ClearScopeAsync(scope, userKey);
                 }
             }
 
