@@ -55,7 +55,6 @@ public sealed class MarksBankViewModel : ObservableObject
     public ObservableCollection<MarksBankSummaryRow> SummaryRows { get; } = new();
     public ObservableCollection<MarksBankSummaryRow> VisibleSummaryRows { get; } = new();
     public ObservableCollection<MarksBankDetailRow> DetailRows { get; } = new();
-    private List<MarksBankDetailRow> _detailRows = new();
 
     public MarksBankViewModel(AppServices services)
     {
